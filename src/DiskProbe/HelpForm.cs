@@ -311,6 +311,13 @@ namespace DiskProbe
             return panel;
         }
 
+        // Control.LogicalToDeviceUnits is missing from Mono's WinForms; this scales the same way,
+        // by the screen's DPI, as the main window does.
+        private new int LogicalToDeviceUnits(int value)
+        {
+            using (Graphics g = CreateGraphics()) return (int)(value * g.DpiY / 96f);
+        }
+
         private static Label NewLabel(string text, Color colour, Font font)
         {
             return new Label
