@@ -396,8 +396,9 @@ namespace DiskProbe {
       var faint = Color.FromArgb(130, 136, 146);
       var bar = new Panel { Dock = DockStyle.Fill, Padding = new Padding(8, 0, 8, 8) };
       var copy = new LinkLabel {
-        Text = Copyright, Dock = DockStyle.Fill,
-        TextAlign = ContentAlignment.MiddleRight, Font = tiny, ForeColor = faint,
+        // Docked right at its own width: Mono draws no text in a LinkLabel aligned to the right.
+        Text = Copyright, Dock = DockStyle.Right, AutoSize = true,
+        TextAlign = ContentAlignment.MiddleLeft, Font = tiny, ForeColor = faint,
         LinkColor = faint, ActiveLinkColor = faint, VisitedLinkColor = faint,
         LinkBehavior = LinkBehavior.HoverUnderline, LinkArea = SignatureLinkArea
       };

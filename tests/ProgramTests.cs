@@ -41,8 +41,9 @@ namespace DiskProbe.Tests
         [Fact]
         public void DemoListsThreeDrivesAndSelectsTheChosenOne()
         {
-            using (var ui = new Ui("/demo", "/drive", "2"))
+            using (var ui = new Ui("/demo", "/drive", "2", "/tab", "4"))
             {
+                Assert.Equal(4, ui.On(() => ui.Field<TabControl>("_tabs").SelectedIndex));
                 Assert.True(ui.WaitFor(() => ui.Field<ListView>("_smartList").Items.Count > 1));
                 var combo = ui.Field<ComboBox>("_cmbDrive");
                 Assert.Equal(3, ui.On(() => combo.Items.Count));
@@ -50,6 +51,8 @@ namespace DiskProbe.Tests
                 Assert.Contains("3 drive(s) found (simulated - /demo).", ui.Log);
                 Assert.Contains(ui.On(() => ui.Field<ListView>("_smartList").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToList()),
                     n => n == "Reallocated sectors count");
+                ui.On(() => Ui.Key(ui.Form, Keys.F5));
+                Assert.True(ui.WaitFor(() => ui.Field<TextBox>("_log").Text.Split('\n').Count(l => l.Contains("3 drive(s) found")) == 2), "F5 did not list the drives again");
             }
         }
 
