@@ -70,7 +70,7 @@ namespace DiskProbe.Tests
 
         public void Dispose()
         {
-            if (!Closed) { try { Form.BeginInvoke(new Action(Form.Close)); } catch (InvalidOperationException) { } }
+            if (!Closed) { try { Form.BeginInvoke(new Action(() => { Form.Close(); Application.ExitThread(); })); } catch (InvalidOperationException) { } }
             _thread.Join(TimeSpan.FromSeconds(30));
         }
     }
