@@ -1015,8 +1015,11 @@ namespace DiskProbe {
         dlg.Filter = "HTML report (*.html)|*.html";
         dlg.FileName = DefaultReportPath();
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        try { WriteReport(dlg.FileName); Log("Report saved: " + dlg.FileName); Process.Start(new ProcessStartInfo(dlg.FileName) { UseShellExecute = true }); }
-        catch (Exception ex) { Log("Report failed: " + ex.Message); MessageBox.Show(this, "Could not save the report.\r\n\r\n" + ex.Message, "DiskProbe", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+        try { WriteReport(dlg.FileName); Log("Report saved: " + dlg.FileName); }
+        catch (Exception ex) { Log("Report failed: " + ex.Message); MessageBox.Show(this, "Could not save the report.\r\n\r\n" + ex.Message, "DiskProbe", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+        // The report is saved either way; a browser that cannot be started only costs the view of it.
+        try { Process.Start(new ProcessStartInfo(dlg.FileName) { UseShellExecute = true }); }
+        catch (Exception ex) { Log("The report could not be opened in the browser: " + ex.Message); }
       }
     }
 

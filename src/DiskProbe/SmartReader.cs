@@ -271,7 +271,7 @@ namespace DiskProbe
             if (n == null) return;
             void Row(string name, double raw, string text) =>
                 data.Attributes.Add(new SmartAttr { Id = 0, Name = name, Raw = raw < 0 ? 0 : (ulong)raw, RawText = text });
-            string Units(double v) => $"{v:N0} ({Fmt.Size((long)Math.Min(v * 512000, long.MaxValue))})";
+            string Units(double v) => Fmt.Size((long)Math.Min(v * 512000, long.MaxValue));
 
             Row("Critical warning", n.CriticalWarning, "0x" + n.CriticalWarning.ToString("X2"));
             Row("Temperature", n.TemperatureC, n.TemperatureC + " °C");
