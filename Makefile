@@ -13,8 +13,9 @@ $(STUB): stubs/kernel32.c
 build: $(STUB)
 	dotnet build src/DiskProbe.csproj -nologo -v q
 
+# The website is pointed at a closed port of this machine, so no test asks outside.
 test: $(STUB)
-	LD_PRELOAD=$(STUB) xvfb-run -a dotnet test tests/DiskProbe.Tests.csproj -nologo
+	DISKPROBE_WEBSITE=http://127.0.0.1:9 LD_PRELOAD=$(STUB) xvfb-run -a dotnet test tests/DiskProbe.Tests.csproj -nologo
 
 run: build
 	LD_PRELOAD=$(STUB) mono $(EXE) $(ARGS)

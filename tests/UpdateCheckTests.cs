@@ -54,6 +54,7 @@ namespace DiskProbe.Tests
         static void Run(Site site, bool enabled, Action<Ui, Label> check)
         {
             bool was = UpdateCheck.Enabled;
+            string website = Environment.GetEnvironmentVariable("DISKPROBE_WEBSITE");
             UpdateCheck.Enabled = enabled;
             Environment.SetEnvironmentVariable("DISKPROBE_WEBSITE", site.Url);
             try
@@ -63,7 +64,7 @@ namespace DiskProbe.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("DISKPROBE_WEBSITE", null);
+                Environment.SetEnvironmentVariable("DISKPROBE_WEBSITE", website);
                 UpdateCheck.Enabled = was;
             }
         }
