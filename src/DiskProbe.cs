@@ -389,7 +389,7 @@ namespace DiskProbe {
       return page;
     }
 
-    const string Website = "https://www.soltavex.net";
+    internal const string Website = "https://www.soltavex.net";
 
     Control BuildFooter() {
       var tiny = new Font("Segoe UI", 8f);

@@ -71,7 +71,7 @@ internal sealed class FileSource : BlockSource
 // page-aligned buffer, each one timed, so the time is the drive's own.
 internal sealed class DriveSource : BlockSource
 {
-    private const uint GenericRead = 0x80000000, NoBuffering = 0x20000000;
+    private const uint NoBuffering = 0x20000000;
     private const uint MemCommit = 0x1000, MemReserve = 0x2000, MemRelease = 0x8000, PageReadWrite = 0x04;
 
     private readonly SafeFileHandle _h;
@@ -79,7 +79,7 @@ internal sealed class DriveSource : BlockSource
 
     public DriveSource(DriveInfoEx d, int blockSize)
     {
-        _h = Native.Open(d.Path, GenericRead, NoBuffering);
+        _h = Native.Open(d.Path, Native.GENERIC_READ, NoBuffering);
         if (_h.IsInvalid)
             throw new IOException($"Could not open {d.Path}: {new Win32Exception(Marshal.GetLastWin32Error()).Message}");
         _buf = VirtualAlloc(IntPtr.Zero, (UIntPtr)(uint)blockSize, MemCommit | MemReserve, PageReadWrite);

@@ -58,7 +58,7 @@ internal sealed class DemoProfile
     {
         Id = id, Name = AttributeNames.Get(id), Current = cur, Worst = worst, Threshold = thr,
         Raw = raw, Prefail = prefail,
-        RawText = id is 190 or 194 ? $"{raw & 0xFF} °C" : id == 9 ? Fmt.Hours((long)raw) : raw.ToString("N0"),
+        RawText = SmartReader.RawText(id, raw),
     };
 
     private static SmartData HddSmart() => new()

@@ -39,7 +39,7 @@ internal static class DiskRefresh
 {
     public const int SlowMs = 100;                    // the block test's line between normal and slow
     private const int WholeBlock = 1024 * 1024;       // the whole drive goes in the block test's steps
-    private const uint GENERIC_READ = 0x80000000, GENERIC_WRITE = 0x40000000, FILE_FLAG_WRITE_THROUGH = 0x80000000;
+    private const uint FILE_FLAG_WRITE_THROUGH = 0x80000000;
     private const uint FSCTL_LOCK_VOLUME = 0x00090018, FSCTL_UNLOCK_VOLUME = 0x0009001C, FSCTL_DISMOUNT_VOLUME = 0x00090020;
 
     public static string Refusal(DriveInfoEx d)
@@ -93,7 +93,7 @@ internal static class DiskRefresh
     {
         foreach (string letter in Letters(d))
         {
-            var h = Native.Open(@"\\.\" + letter, GENERIC_READ | GENERIC_WRITE, 0);
+            var h = Native.Open(@"\\.\" + letter, Native.GENERIC_READ | Native.GENERIC_WRITE, 0);
             if (h.IsInvalid || Native.Ioctl(h, FSCTL_LOCK_VOLUME, 0, null) == null)
             {
                 h.Dispose();
@@ -111,7 +111,7 @@ internal static class DiskRefresh
     private static FileStream? Open(DriveInfoEx d, RefreshResult res, ConcurrentQueue<string> log)
     {
         if (d.IsFile) return new FileStream(d.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1, FileOptions.WriteThrough);
-        var h = Native.Open(d.Path, GENERIC_READ | GENERIC_WRITE, FILE_FLAG_WRITE_THROUGH);
+        var h = Native.Open(d.Path, Native.GENERIC_READ | Native.GENERIC_WRITE, FILE_FLAG_WRITE_THROUGH);
         if (!h.IsInvalid) return new FileStream(h, FileAccess.ReadWrite, 1);
         h.Dispose();
         res.Aborted = d.Path + " could not be opened for writing - DiskProbe needs to run as administrator.";

@@ -313,9 +313,12 @@ namespace DiskProbe
 
         // Control.LogicalToDeviceUnits is missing from Mono's WinForms; this scales the same way,
         // by the screen's DPI, as the main window does.
+        private float _dpi;
+
         private new int LogicalToDeviceUnits(int value)
         {
-            using (Graphics g = CreateGraphics()) return (int)(value * g.DpiY / 96f);
+            if (_dpi == 0) using (Graphics g = CreateGraphics()) _dpi = g.DpiY;
+            return (int)(value * _dpi / 96f);
         }
 
         private static Label NewLabel(string text, Color colour, Font font)

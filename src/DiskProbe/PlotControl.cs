@@ -50,7 +50,9 @@ internal sealed class PlotControl : CardControl
             g.DrawString(_title, Font, ink, new RectangleF(pad, pad, Math.Max(1, Width - 3 * pad - headSize.Width), Font.GetHeight(g) + 2), fit);
 
         var line = Valid(_line); var dots = Valid(_dots); var temps = Valid(_temps);
-        float top = AxisTop(line.Length == 0 ? 0 : line.Max(p => p.Y)), dotTop = AxisTop(dots.Length == 0 ? 0 : dots.Max(p => p.Y));
+        // The largest value rounded up as the report's chart does, so the four grid lines fall on round numbers.
+        float top = (float)ReportBuilder.NiceCeil(line.Length == 0 ? 0 : line.Max(p => p.Y)),
+            dotTop = (float)ReportBuilder.NiceCeil(dots.Length == 0 ? 0 : dots.Max(p => p.Y));
         float tLo = 0, tHi = 1;
         if (temps.Length > 0)
         {
@@ -133,15 +135,5 @@ internal sealed class PlotControl : CardControl
             }
             Flush();
         }
-    }
-
-    // The top of an axis: the largest value rounded up so the four grid lines fall on round numbers.
-    private static float AxisTop(float max)
-    {
-        if (!(max > 0)) return 1;
-        double pow = Math.Pow(10, Math.Floor(Math.Log10(max)));
-        foreach (double s in new[] { 1.0, 1.2, 1.6, 2.0, 2.4, 3.2, 4.0, 6.0, 8.0, 10.0 })
-            if (max <= s * pow * (1 + 1e-6)) return (float)(s * pow);
-        return (float)(10 * pow);
     }
 }

@@ -362,7 +362,7 @@ namespace DiskProbe
             double py(double v) => 14 + plotH - Math.Min(max, v) / max * plotH;
         }
 
-        private static double NiceCeil(double v)
+        internal static double NiceCeil(double v)
         {
             if (v <= 0) return 1;
             double pow = Math.Pow(10, Math.Floor(Math.Log10(v)));

@@ -227,11 +227,15 @@ namespace DiskProbe
                 {
                     Id = id, Name = AttributeNames.Get(id), Current = values[i + 3], Worst = values[i + 4],
                     Threshold = threshold, Raw = raw, Prefail = (values[i + 1] & 1) != 0,
-                    RawText = id is 190 or 194 ? $"{raw & 0xFF} °C" : id == 9 ? Fmt.Hours((long)raw) : raw.ToString("N0"),
+                    RawText = RawText(id, raw),
                 });
             }
             return list;
         }
+
+        // A raw value as people read it: the temperatures in degrees, the power-on hours as a time.
+        internal static string RawText(int id, ulong raw) =>
+            id is 190 or 194 ? $"{raw & 0xFF} °C" : id == 9 ? Fmt.Hours((long)raw) : raw.ToString("N0");
 
         // SMART RETURN STATUS answers in the LBA mid and high registers: 4Fh C2h when all is well,
         // F4h 2Ch when an attribute has crossed its threshold.

@@ -16,7 +16,7 @@ namespace DiskProbe
 
         /// <summary>The website; DISKPROBE_WEBSITE points it elsewhere, e.g. at a stand-in on this PC.</summary>
         static string Website =>
-            Environment.GetEnvironmentVariable("DISKPROBE_WEBSITE") is string s && s.Length > 0 ? s.TrimEnd('/') : "https://www.soltavex.net";
+            Environment.GetEnvironmentVariable("DISKPROBE_WEBSITE") is string s && s.Length > 0 ? s.TrimEnd('/') : MainForm.Website;
 
         public const string HelpText =
             "When the app starts, DiskProbe asks www.soltavex.net for the number of the newest version - one small " +
