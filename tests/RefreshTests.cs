@@ -55,11 +55,12 @@ namespace DiskProbe.Tests
                 Assert.True(stopped.Stopped);
                 Assert.Equal(0, stopped.Done);
 
-                // The block test's note sums every run made during and after it.
+                // The block test's note sums every run made during and after it: a stopped run,
+                // then one for the blocks it left, counts each block once.
                 var all = new RefreshResult();
-                all.Add(res);
                 all.Add(stopped);
-                Assert.Equal("2 of 6 block(s) rewritten, 2 now read in under 100 ms, 1 unreadable left alone.", all.Summary());
+                all.Add(res);
+                Assert.Equal("2 of 3 block(s) rewritten, 2 now read in under 100 ms, 1 unreadable left alone.", all.Summary());
             }
             finally { Directory.Delete(dir, true); }
         }

@@ -23,15 +23,17 @@ namespace DiskProbe.Tests
             Attr(1, 194, 0x22, 41, 0x0037_0016_0029);   // 41 °C now, 22 and 55 kept beside it
             Attr(3, 241, 0x32, 99, 0xABCD_EF01_2345);   // slot 2 is empty
             Attr(4, 190, 0x22, 40, 60);                 // advisory, under its threshold
+            Attr(5, 9, 0x32, 99, 0x6655_0000_2710);     // 10,000 hours, other data in the upper bytes
             Threshold(0, 190, 45); Threshold(1, 194, 0); Threshold(2, 5, 36);
 
             var attrs = SmartReader.ParseAttributes(values, thresholds);
-            Assert.Equal(new[] { 5, 194, 241, 190 }, attrs.Select(a => a.Id));
-            Assert.Equal(new[] { 36, 0, -1, 45 }, attrs.Select(a => a.Threshold));
-            Assert.Equal(new[] { true, false, false, false }, attrs.Select(a => a.Prefail));
+            Assert.Equal(new[] { 5, 194, 241, 190, 9 }, attrs.Select(a => a.Id));
+            Assert.Equal(new[] { 36, 0, -1, 45, -1 }, attrs.Select(a => a.Threshold));
+            Assert.Equal(new[] { true, false, false, false, false }, attrs.Select(a => a.Prefail));
             Assert.Equal(0xABCD_EF01_2345UL, attrs[2].Raw);
             Assert.Equal("Reallocated sectors count", attrs[0].Name);
             Assert.Equal("41 °C", attrs[1].RawText);
+            Assert.Equal("10,000 h (1.1 years)", attrs[4].RawText);
             Assert.Equal(41, attrs[1].Worst);
 
             // Behind a bridge the status registers come back in the sense data, in either format.
@@ -47,12 +49,24 @@ namespace DiskProbe.Tests
 
             var smart = new SmartData { Available = true, DriveSaysFailing = SmartReader.SatStatus(descriptor) };
             smart.Attributes.AddRange(attrs);
-            var report = HealthEvaluator.Evaluate(new DriveInfoEx { Number = 1, BusType = 11, Rpm = 7200 }, smart, null, null);
+            // IDENTIFY DEVICE word 217: the spindle speed, or 1 for a drive that does not spin.
+            var identify = new byte[512];
+            BitConverter.GetBytes((ushort)7200).CopyTo(identify, 434);
+            var hdd = new DriveInfoEx { Number = 1, BusType = 11 };
+            SmartReader.FillRpm(hdd, identify);
+            Assert.Equal("HDD 7200 rpm", hdd.KindName);
+            var ssd = new DriveInfoEx { BusType = 11, SeekPenalty = true };
+            BitConverter.GetBytes((ushort)1).CopyTo(identify, 434);
+            SmartReader.FillRpm(ssd, identify);
+            Assert.Equal(DriveKind.Ssd, ssd.Kind);
+
+            var report = HealthEvaluator.Evaluate(hdd, smart, null, null);
             Assert.Equal(Level.Bad, report.Level);
             Assert.Contains(report.Findings, f => f.Text.StartsWith("The drive itself predicts its failure"));
             Assert.Equal(Level.Bad, attrs[0].Level);
             Assert.Equal(Level.Caution, attrs[3].Level);
             Assert.Equal(41, report.TemperatureC);
+            Assert.Equal(10000, report.PowerOnHours);
         }
 
         [Fact]

@@ -20,7 +20,7 @@ internal sealed class RefreshResult
 
     public string Summary()
     {
-        string s = $"{Rewritten:N0} of {Total:N0} block(s) rewritten, {Faster:N0} now read in under {DiskRefresh.SlowMs} ms";
+        string s = $"{Rewritten:N0} of {Total:N0} block(s) rewritten, {Faster:N0} now read in under {ScanResult.Limits[1]} ms";
         if (Skipped > 0) s += $", {Skipped:N0} unreadable left alone";
         if (VerifyFailed > 0) s += $", {VerifyFailed:N0} did not read back the same";
         return s + ".";
@@ -28,16 +28,15 @@ internal sealed class RefreshResult
 
     public void Add(RefreshResult other)
     {
-        Total += other.Total; Done += other.Done; Rewritten += other.Rewritten; Faster += other.Faster;
+        Total = Done + other.Total; Done += other.Done; Rewritten += other.Rewritten; Faster += other.Faster;
         Skipped += other.Skipped; VerifyFailed += other.VerifyFailed;
-        Seconds += other.Seconds; BytesDone += other.BytesDone; BytesTotal += other.BytesTotal;
+        Seconds += other.Seconds; BytesTotal = BytesDone + other.BytesTotal; BytesDone += other.BytesDone;
     }
 }
 
 // Reads a block and writes the same bytes back, so the drive stores them anew.
 internal static class DiskRefresh
 {
-    public const int SlowMs = 100;                    // the block test's line between normal and slow
     private const int WholeBlock = 1024 * 1024;       // the whole drive goes in the block test's steps
     private const uint FILE_FLAG_WRITE_THROUGH = 0x80000000;
     private const uint FSCTL_LOCK_VOLUME = 0x00090018, FSCTL_UNLOCK_VOLUME = 0x0009001C, FSCTL_DISMOUNT_VOLUME = 0x00090020;
@@ -151,7 +150,7 @@ internal static class DiskRefresh
             res.VerifyFailed++;
             log.Enqueue($"LBA {lba:N0}: rewritten, but it " + (after < 0 ? "could not be read back." : "did not read back the same."));
         }
-        else if (after < SlowMs) res.Faster++;
+        else if (after < ScanResult.Limits[1]) res.Faster++;
         if (same && each) log.Enqueue($"LBA {lba:N0}: rewritten, {before:0} ms before, {after:0} ms now.");
         return true;
     }

@@ -116,7 +116,7 @@ internal static class DiskTests
                 res.Cells[i] = (byte)(band + 1);
                 if (ms >= ScanResult.Limits[1])
                 {
-                    res.AddSlow(new SlowBlock { Offset = off, Bytes = bytes, Ms = ms });
+                    res.AddSlow(new SlowBlock { Offset = off, Bytes = bytes });
                     log.Enqueue($"Slow block at {Where(src, off)}: {ms:N0} ms.");
                 }
                 if (ms > 0)
@@ -146,7 +146,6 @@ internal sealed class SlowBlock
 {
     public long Offset;
     public int Bytes;
-    public double Ms;              // what it took in the block test
 }
 
 // The read speed over the surface in a fixed number of stretches, so a whole drive draws as a few

@@ -39,7 +39,11 @@ namespace DiskProbe
                     if (bridge.Length > 0) data.Error += $" It sits behind a {bridge}.";
                 }
                 else if (d.BusType == 17) ReadNvme(h, data);
-                else ReadAta(h, data, bridge);
+                else
+                {
+                    FillRpm(d, ReadPage(h, bridge.Length > 0, 0, "IDENTIFY DEVICE", data, out _, 0xEC));
+                    ReadAta(h, data, bridge);
+                }
             }
             catch (Exception ex)
             {
@@ -75,14 +79,21 @@ namespace DiskProbe
             data.Source = sat ? $"SCSI ATA pass-through ({bridge})" : "ATA SMART IOCTL";
         }
 
-        // One 512-byte SMART page, or null with the reason in why.
-        private static byte[] ReadPage(SafeFileHandle h, bool sat, byte feature, string what, SmartData data, out string why)
+        // Word 217 of IDENTIFY DEVICE: 1 for a drive that does not spin, 0401h-FFFEh its rpm; other values say nothing.
+        internal static void FillRpm(DriveInfoEx d, byte[] identify)
+        {
+            int rpm = identify == null ? 0 : BitConverter.ToUInt16(identify, 2 * 217);
+            if (rpm == 1 || rpm is >= 0x401 and <= 0xFFFE) d.Rpm = rpm;
+        }
+
+        // One 512-byte page of a SMART command (B0h), or of another ATA command, or null with the reason in why.
+        private static byte[] ReadPage(SafeFileHandle h, bool sat, byte feature, string what, SmartData data, out string why, byte command = 0xB0)
         {
             // The page follows SENDCMDOUTPARAMS' size and DRIVERSTATUS, or the pass-through header and its sense bytes.
             int at = sat ? SptSize + SenseSize : 16;
             byte[] r = sat
-                ? Native.Ioctl(h, Native.IOCTL_SCSI_PASS_THROUGH, at + 512, Spt(feature, true))
-                : Native.Ioctl(h, Native.SMART_RCV_DRIVE_DATA, at + 512, SendCmd(feature));
+                ? Native.Ioctl(h, Native.IOCTL_SCSI_PASS_THROUGH, at + 512, Spt(feature, true, command))
+                : Native.Ioctl(h, Native.SMART_RCV_DRIVE_DATA, at + 512, SendCmd(feature, command));
             why = r == null ? ErrorText(Marshal.GetLastWin32Error())
                 : sat && r.Length > 2 && r[2] != 0 ? $"SCSI status {r[2]:X2}h, {SenseText(Slice(r, SptSize, SenseSize))}"
                 : !sat && r.Length > 5 && r[4] != 0 ? $"driver error {r[4]}, ATA error {r[5]:X2}h"
@@ -119,12 +130,12 @@ namespace DiskProbe
             return failing;
         }
 
-        // SENDCMDINPARAMS without its one data byte: buffer size, IDEREGS of a SMART command, drive 0.
-        private static byte[] SendCmd(byte feature)
+        // SENDCMDINPARAMS without its one data byte: buffer size, IDEREGS of a SMART command (or another), drive 0.
+        private static byte[] SendCmd(byte feature, byte command = 0xB0)
         {
             var b = new byte[32];
             BitConverter.GetBytes(512).CopyTo(b, 0);
-            b[4] = feature; b[5] = 1; b[6] = 1; b[7] = 0x4F; b[8] = 0xC2; b[9] = 0xA0; b[10] = 0xB0;
+            b[4] = feature; b[5] = 1; b[6] = 1; b[7] = 0x4F; b[8] = 0xC2; b[9] = 0xA0; b[10] = command;
             return b;
         }
 
@@ -134,7 +145,7 @@ namespace DiskProbe
         private static readonly int SptSize = IntPtr.Size == 8 ? 56 : 44;
         private const int SenseSize = 32;
 
-        private static byte[] Spt(byte feature, bool dataIn)
+        private static byte[] Spt(byte feature, bool dataIn, byte command = 0xB0)
         {
             int ptr = IntPtr.Size == 8 ? 24 : 20;
             var b = new byte[SptSize + SenseSize + (dataIn ? 512 : 0)];
@@ -153,7 +164,7 @@ namespace DiskProbe
             b[c] = 0x85;
             b[c + 1] = (byte)(dataIn ? 4 << 1 : 3 << 1);
             b[c + 2] = (byte)(dataIn ? 0x0E : 0x20);
-            b[c + 4] = feature; b[c + 6] = 1; b[c + 8] = 1; b[c + 10] = 0x4F; b[c + 12] = 0xC2; b[c + 13] = 0xA0; b[c + 14] = 0xB0;
+            b[c + 4] = feature; b[c + 6] = 1; b[c + 8] = 1; b[c + 10] = 0x4F; b[c + 12] = 0xC2; b[c + 13] = 0xA0; b[c + 14] = command;
             return b;
         }
 
@@ -233,9 +244,9 @@ namespace DiskProbe
             return list;
         }
 
-        // A raw value as people read it: the temperatures in degrees, the power-on hours as a time.
+        // A raw value as people read it: the temperatures in degrees, the power-on hours (the low 32 bits) as a time.
         internal static string RawText(int id, ulong raw) =>
-            id is 190 or 194 ? $"{raw & 0xFF} °C" : id == 9 ? Fmt.Hours((long)raw) : raw.ToString("N0");
+            id is 190 or 194 ? $"{raw & 0xFF} °C" : id == 9 ? Fmt.Hours((long)(raw & 0xFFFFFFFF)) : raw.ToString("N0");
 
         // SMART RETURN STATUS answers in the LBA mid and high registers: 4Fh C2h when all is well,
         // F4h 2Ch when an attribute has crossed its threshold.
