@@ -712,7 +712,7 @@ namespace DiskProbe {
     volatile bool _autoRefresh;
 
     void StartRefresh(bool ask) {
-      if (_drive == null || _running.Length > 0 && _running != "scan" || _refreshWanted || _refreshActive) return;
+      if (_drive == null || _running.Length > 0 && _running != "scan" || _running == "scan" && _refreshWanted || _refreshActive) return;
       var d = _drive;
       var scan = StateOf(d).Scan;
       if (scan == null || scan.PendingSlowCount == 0) return;
@@ -1049,7 +1049,7 @@ namespace DiskProbe {
       _autoPending = false;
       if (_opt.Report.Length == 0) return;
       try { WriteReport(_opt.Report); }
-      catch (Exception ex) { Log("Report failed: " + ex.Message); }
+      catch (Exception ex) { Log("Report failed: " + ex.Message); MessageBox.Show(this, "Could not save the report.\r\n\r\n" + ex.Message, "DiskProbe", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
       Close();
     }
 

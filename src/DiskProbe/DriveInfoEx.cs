@@ -151,7 +151,7 @@ internal static class DriveEnumerator
         if (r is null || r.Length < 32) return;
         d.Size = BitConverter.ToInt64(r, 24);
         int bps = BitConverter.ToInt32(r, 20);
-        if (bps >= 512 && d.LogicalSector < 512) d.LogicalSector = bps;
+        if (bps >= 512 && d.LogicalSector == 512) d.LogicalSector = bps;
     }
 
     private static string Ascii(byte[] b, int offset)
