@@ -580,7 +580,7 @@ namespace DiskProbe {
         History.AddScan(row, state.Scan);
       }
       else if (what == "bench") {
-        if (state.Bench == null || state.Bench.Speed().Item3 <= 0) return;
+        if (state.Bench == null || state.Bench.Speed().Avg <= 0) return;
         History.AddBench(row, state.Bench);
       }
       else if (what == "refresh" || what == "whole") {
@@ -669,7 +669,7 @@ namespace DiskProbe {
         WithSource(d, src => DiskTests.RunBenchmark(src, res, whole, _cts.Token, _logQueue, temp)),
         () => { var sp = res.Speed(); Log(res.Aborted.Length > 0 ? "Benchmark aborted: " + res.Aborted
           : string.Format("Benchmark {0} in {1}: {2:0.0} / {3:0.0} / {4:0.0} MB/s (min/avg/max), access {5:0.00} ms, {6} error(s).",
-              res.Completed ? "finished" : "stopped", Fmt.Duration(res.Seconds), sp.Item1, sp.Item3, sp.Item2, res.AccessAvg(), res.Errors)
+              res.Completed ? "finished" : "stopped", Fmt.Duration(res.Seconds), sp.Min, sp.Avg, sp.Max, res.AccessAvg(), res.Errors)
             + (res.Temp.Range.Length > 0 ? " Temperature " + res.Temp.Range + "." : "")); });
       Log("Benchmark (" + (whole ? "long, whole disk" : "quick, sampled") + ") started on " + d.Model + ".");
     }
@@ -945,10 +945,10 @@ namespace DiskProbe {
       }
       var sp = res.Speed();
       double access = res.AccessAvg();
-      _benchPlot.Head = sp.Item3 > 0 ? string.Format("{0:0.0} MB/s avg", sp.Item3) : "";
+      _benchPlot.Head = sp.Avg > 0 ? string.Format("{0:0.0} MB/s avg", sp.Avg) : "";
       _benchPlot.SetData(res.Transfer(), res.Access());
-      string text = sp.Item3 > 0
-        ? string.Format("Min {0:0.0}   Avg {1:0.0}   Max {2:0.0} MB/s", sp.Item1, sp.Item3, sp.Item2)
+      string text = sp.Avg > 0
+        ? string.Format("Min {0:0.0}   Avg {1:0.0}   Max {2:0.0} MB/s", sp.Min, sp.Avg, sp.Max)
         : "Starting...";
       if (access > 0) text += string.Format("      Access {0:0.00} ms  ({1:N0} IOPS)", access, 1000.0 / access);
       if (res.Temp.Range.Length > 0) text += "      " + res.Temp.Range;

@@ -107,7 +107,7 @@ namespace DiskProbe
             if (health.PowerCycles is long pc) Tile(sb, "Power cycles", pc.ToString("N0"), "", false);
             if (state.Bench != null)
             {
-                double mb = state.Bench.Speed().Item3;
+                double mb = state.Bench.Speed().Avg;
                 if (mb > 0) Tile(sb, "Average read", mb.ToString("0.0"), "MB/s", false);
                 double acc = state.Bench.AccessAvg();
                 if (acc > 0) Tile(sb, "Access time", acc.ToString("0.00"), "ms", false);

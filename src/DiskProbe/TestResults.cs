@@ -17,7 +17,7 @@ internal sealed class BenchResult
     private readonly List<PointF> _access = new();
 
     // Min, max and average of the transfer rate, MB/s.
-    public (double, double, double) Speed()
+    public (double Min, double Max, double Avg) Speed()
     {
         var ys = Transfer().Where(p => !float.IsNaN(p.Y)).Select(p => (double)p.Y).ToArray();
         return ys.Length == 0 ? (0, 0, 0) : (ys.Min(), ys.Max(), ys.Average());
