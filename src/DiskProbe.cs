@@ -639,12 +639,11 @@ namespace DiskProbe {
       _btnScan.Text = what == "scan" ? "Stop" : "Start block test";
       // The idle state is plain and green. Whichever test is running is red, and
       // every other button - and the whole drive picker - goes grey and still.
-      foreach (var b in new[] { (_btnBench, "bench"), (_btnScan, "scan") }) {
-        var button = b.Item1;
+      foreach (var (button, name) in new[] { (_btnBench, "bench"), (_btnScan, "scan") }) {
         button.FlatStyle = FlatStyle.Flat;
         button.FlatAppearance.BorderSize = 0;
         button.ForeColor = Color.White;
-        button.BackColor = what == b.Item2 ? StopRed : (busy ? ButtonOff : StartGreen);
+        button.BackColor = what == name ? StopRed : (busy ? ButtonOff : StartGreen);
       }
       _btnRefreshSlow.Text = what == "refresh" ? "Stop" : RefreshCaption;
       _btnWhole.Text = what == "whole" ? "Stop" : WholeCaption;
@@ -725,10 +724,10 @@ namespace DiskProbe {
       if (ask) {
         long bytes = blocks.Sum(b => b.Bytes);
         string locked = d.Letters.Length > 0 ? "\r\n-  Volumes on the drive (" + d.Letters + ") are locked meanwhile - close everything that uses them." : "";
-        string ask2 = string.Format("Refresh {0:N0} slow block(s) ({1}) on {2}?\r\n\r\n", blocks.Length, Fmt.Size(bytes), d.Model)
+        string question = string.Format("Refresh {0:N0} slow block(s) ({1}) on {2}?\r\n\r\n", blocks.Length, Fmt.Size(bytes), d.Model)
           + "Each block is read and the same data is written back, so the drive stores it anew. The data does not change, but THIS WRITES TO THE DRIVE.\r\n\r\n"
           + "-  Back up anything important first.\r\n-  Do not unplug the drive or switch the PC off while it runs." + locked;
-        if (MessageBox.Show(this, ask2, "DiskProbe - refresh slow blocks", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+        if (MessageBox.Show(this, question, "DiskProbe - refresh slow blocks", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
       }
       // The drive can have been switched or the test started while the question
       // was on screen; then nothing is run over a drive nobody pointed this at.
