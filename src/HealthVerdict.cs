@@ -313,11 +313,11 @@ namespace DiskProbe
                 foreach (int id in new[] { 231, 169, 202, 177, 233 })
                 {
                     SmartAttr a = s.Find(id);
-                    if (a is null || a.Current is <= 0 or > ManyBadSectors) continue;
+                    if (a is null || a.Current is <= 0 or > 100) continue;
                     int life = a.Current;
                     // Attribute 169 sitting at 100 with a raw value of 1..100 reports
                     // the life in the raw value instead.
-                    if (id == 169 && a.Current == ManyBadSectors && a.Raw32 is >= 1 and <= 100)
+                    if (id == 169 && a.Current == 100 && a.Raw32 is >= 1 and <= 100)
                         life = (int)a.Raw32;
 
                     r.LifePercent = life;
