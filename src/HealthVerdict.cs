@@ -50,7 +50,7 @@ namespace DiskProbe
         {
             // The bucket ranges are defined by the scan itself, so name them from
             // there instead of hard-coding "150-3000 ms" in two places.
-            int slow = scan.Buckets[2] + scan.Buckets[3];
+            int slow = scan.Buckets[SlowFromBucket] + scan.Buckets[3];
             if (slow == 0) return null;
             int lo = ScanResult.Limits[1];
             int hi = ScanResult.Limits[ScanResult.Limits.Length - 1];
@@ -65,9 +65,9 @@ namespace DiskProbe
             for (int i = 0; i < cells.Length; i++)
             {
                 int b = cells[i] - 1;
-                if (b >= 2 && b < 4)
+                if (b >= SlowFromBucket && b < 4)
                 {
-                    where[System.Math.Min(4, (int)(i * 5L / cells.Length))]++;
+                    where[Math.Min(4, (int)(i * 5L / cells.Length))]++;
                     n++;
                 }
             }
@@ -302,9 +302,9 @@ namespace DiskProbe
 
             // Everyday indicators, kept for the summary even when they are fine.
             SmartAttr hours = s.Find(9);
-            if (hours != null) r.PowerOnHours = (long)hours.Raw32;
+            if (hours != null) r.PowerOnHours = hours.Raw32;
             SmartAttr cycles = s.Find(12);
-            if (cycles != null) r.PowerCycles = (long)cycles.Raw32;
+            if (cycles != null) r.PowerCycles = cycles.Raw32;
 
             // Remaining life on flash: the first wear attribute with a normalized
             // value between 1 and 100 is taken as the percentage left.
