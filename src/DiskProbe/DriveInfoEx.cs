@@ -109,7 +109,7 @@ internal static class DriveEnumerator
         };
     }
 
-    private static byte[] Query(int propertyId)
+    private static byte[] Query(uint propertyId)
     {
         var buf = new byte[12];                       // STORAGE_PROPERTY_QUERY, PropertyStandardQuery = 0
         BitConverter.GetBytes(propertyId).CopyTo(buf, 0);
@@ -129,7 +129,7 @@ internal static class DriveEnumerator
             d.Model = (v.Length > 0 && !p.StartsWith(v, StringComparison.OrdinalIgnoreCase) ? v + " " + p : p).Trim();
         }
 
-        r = Native.Ioctl(h, Native.IOCTL_STORAGE_QUERY_PROPERTY, 28, Query((int)Native.StorageAccessAlignmentProperty));
+        r = Native.Ioctl(h, Native.IOCTL_STORAGE_QUERY_PROPERTY, 28, Query(Native.StorageAccessAlignmentProperty));
         if (r is { Length: >= 24 })
         {
             int logical = BitConverter.ToInt32(r, 16), physical = BitConverter.ToInt32(r, 20);
@@ -137,10 +137,10 @@ internal static class DriveEnumerator
             if (physical >= 512) d.PhysicalSector = physical;
         }
 
-        r = Native.Ioctl(h, Native.IOCTL_STORAGE_QUERY_PROPERTY, 12, Query((int)Native.StorageDeviceSeekPenaltyProperty));
+        r = Native.Ioctl(h, Native.IOCTL_STORAGE_QUERY_PROPERTY, 12, Query(Native.StorageDeviceSeekPenaltyProperty));
         if (r is { Length: >= 9 }) d.SeekPenalty = r[8] != 0;
 
-        r = Native.Ioctl(h, Native.IOCTL_STORAGE_QUERY_PROPERTY, 12, Query((int)Native.StorageDeviceTrimProperty));
+        r = Native.Ioctl(h, Native.IOCTL_STORAGE_QUERY_PROPERTY, 12, Query(Native.StorageDeviceTrimProperty));
         if (r is { Length: >= 9 }) d.Trim = r[8] != 0;
     }
 
