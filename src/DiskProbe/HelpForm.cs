@@ -190,12 +190,7 @@ namespace DiskProbe
             heading.Margin = new Padding(0, 0, 0, LogicalToDeviceUnits(4));
             panel.Controls.Add(heading, 0, 0);
 
-            var description = NewLabel(
-                "After a test DiskProbe notes the drive's SMART counters, the verdict and the " +
-                "test totals in a small file on this PC, so the next test can tell you what " +
-                "changed - reallocated sectors that grew, wear, slow blocks that came back. The " +
-                "files stay in your profile and are never sent anywhere. Folder: " + History.Folder,
-                Ink, UiFont);
+            var description = NewLabel(History.HelpText + " Folder: " + History.Folder, Ink, UiFont);
             description.MaximumSize = new Size(LogicalToDeviceUnits(580), 0);
             panel.Controls.Add(description, 0, 1);
 

@@ -21,8 +21,8 @@ internal static class UsbId
 
     public static string VendorName(int vid) => vid switch
     {
-        0x152D => "JMicron", 0x174C => "ASMedia", 0x0BDA => "Realtek", 0x13FD => "Initio",
-        0x04FC => "Sunplus", 0x04B4 => "Cypress", 0x067B => "Prolific", 0x05E3 => "Genesys Logic",
+        JMicron => "JMicron", ASMedia => "ASMedia", Realtek => "Realtek", 0x13FD => "Initio",
+        0x04FC => "Sunplus", 0x04B4 => "Cypress", Prolific => "Prolific", 0x05E3 => "Genesys Logic",
         0x1F75 => "Innostor", 0x2109 => "VIA Labs",
         // Drive makers, for the USB codes that identify the drive rather than the bridge.
         0x0BC2 => "Seagate", 0x1058 => "Western Digital", 0x0480 => "Toshiba", 0x04E8 => "Samsung",
