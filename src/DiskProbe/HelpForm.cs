@@ -289,7 +289,7 @@ namespace DiskProbe
 
             var link = new LinkLabel
             {
-                Text = "https://support.example/coffee",
+                Text = SupportButton.Page,
                 AutoSize = true,
                 Font = UiFont,
                 LinkColor = Accent,

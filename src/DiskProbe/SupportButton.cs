@@ -11,7 +11,7 @@ namespace DiskProbe;
 internal sealed class SupportButton : Control
 {
     // The address on the help's link.
-    private const string Page = "https://support.example/coffee";
+    public const string Page = "https://support.example/coffee";
 
     private static readonly Color Hot = Color.FromArgb(48, 52, 60);
     private bool _showCaption = true, _hot;
