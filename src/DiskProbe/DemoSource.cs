@@ -111,13 +111,13 @@ internal sealed class DemoProfile
 // sleeps over a block; it only yields briefly after every three simulated seconds.
 internal sealed class DemoSource : BlockSource
 {
-    private readonly DemoProfile _p;
+    private readonly DemoProfile _profile;
     private double _owed;
     private readonly Random _rnd = new(7);
 
     public DemoSource(DriveInfoEx d)
     {
-        _p = d.Demo!;
+        _profile = d.Demo!;
         Length = d.Size / 4096 * 4096;
         SectorSize = 512;
     }
@@ -129,11 +129,11 @@ internal sealed class DemoSource : BlockSource
         int err = 0;
 
         if (bytes <= 64 << 10)
-            milliseconds = _p.AccessMs * (0.45 + _rnd.NextDouble() * 1.1);
+            milliseconds = _profile.AccessMs * (0.45 + _rnd.NextDouble() * 1.1);
         else
         {
-            milliseconds = bytes / 1e6 / (_p.Speed(pos) * jitter) * 1000.0;
-            if (_p.Slow.Any(s => pos >= s.From && pos < s.To))
+            milliseconds = bytes / 1e6 / (_profile.Speed(pos) * jitter) * 1000.0;
+            if (_profile.Slow.Any(s => pos >= s.From && pos < s.To))
             {
                 double roll = _rnd.NextDouble();
                 if (roll > .985) milliseconds = 1_100 + _rnd.NextDouble() * 2_400;
@@ -141,7 +141,7 @@ internal sealed class DemoSource : BlockSource
                 else if (roll > .80) milliseconds = 105 + _rnd.NextDouble() * 140;
                 else if (roll > .55) milliseconds = 28 + _rnd.NextDouble() * 60;
             }
-            if (_p.Bad.Any(s => pos >= s.From && pos < s.To) && _rnd.NextDouble() > .90)
+            if (_profile.Bad.Any(s => pos >= s.From && pos < s.To) && _rnd.NextDouble() > .90)
             { milliseconds = 2_800 + _rnd.NextDouble() * 1_500; err = 0x17; }
         }
 
